@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Telegram.Bot;
 using Telegram.Bot.Exceptions;
-using Telegram.Bot.Extensions.Polling;
+using Telegram.Bot.Polling;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.ReplyMarkups;
 using SimpleLogger;
@@ -132,7 +132,7 @@ namespace Telegram
                 if (Client == null)
                     return false;
                 else
-                    return (Client.BotId ?? 0) > 0;
+                    return Client.BotId > 0;
             }
         }
 
@@ -183,16 +183,16 @@ namespace Telegram
                 }
 
                 Client = new TelegramBotClient(botToken, httpClient);
-                // Chats are loaded before the token is checked by GetMeAsync. The data file path
+                // Chats are loaded before the token is checked by GetMe. The data file path
                 // uses the client's bot id, which comes from the token.
                 LoadListChats();
                 Client.Timeout = TimeSpan.FromSeconds(_Timeout);
 
-                BotUser = Client.GetMeAsync().GetAwaiter().GetResult();
+                BotUser = Client.GetMe().GetAwaiter().GetResult();
 
                 // Polling and a webhook cannot both be active for one bot, so any webhook is
                 // removed before receiving starts.
-                Client.DeleteWebhookAsync().GetAwaiter().GetResult();
+                Client.DeleteWebhook().GetAwaiter().GetResult();
 
                 CTS = new System.Threading.CancellationTokenSource();
 
@@ -214,8 +214,8 @@ namespace Telegram
         }
 
         /// <summary>
-        /// Stops polling before calling CloseAsync so no new updates arrive during shutdown. Errors
-        /// are ignored, and if CloseAsync throws, Client and CTS stay set.
+        /// Stops polling before calling Close so no new updates arrive during shutdown. Errors
+        /// are ignored, and if Close throws, Client and CTS stay set.
         /// </summary>
         public void CloseConnection()
         {
@@ -227,7 +227,7 @@ namespace Telegram
                 if (CTS != null)
                     CTS.Cancel();
 
-                Client.CloseAsync().GetAwaiter().GetResult();
+                Client.Close().GetAwaiter().GetResult();
 
                 Client = null;
                 CTS = null;
@@ -361,9 +361,9 @@ namespace Telegram
                     var chatId = CreateChatId(chatid2username);
                     // The result is not used. The call makes an unknown or unreachable chat fail
                     // here, before the send.
-                    var chat = Client.GetChatAsync(chatId).GetAwaiter().GetResult();
-                    // A messageid that is empty or not a number gives 0. Passing 0 as
-                    // replyToMessageId sends a plain message that is not a reply.
+                    var chat = Client.GetChat(chatId).GetAwaiter().GetResult();
+                    // A messageid that is empty or not a number gives 0, and 0 sends no reply
+                    // parameters: a plain message that is not a reply.
                     int.TryParse(messageid, out var mid);
                     Telegram.Bot.Types.Enums.ParseMode? parsemode = null;
                     if (IsFormattingHtml)
@@ -371,18 +371,16 @@ namespace Telegram
                     // A missing or non-numeric thread id gives 0, which the send call receives as
                     // the thread id.
                     int.TryParse(threadid, out var tid);
-                    var message = Client.SendTextMessageAsync
+                    var message = Client.SendMessage
                     (
                         chatId: chatId,
                         text: text,
                         messageThreadId: tid,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         entities: null,
-                        disableWebPagePreview: DisableWebPagePreview,
+                        linkPreviewOptions: DisableWebPagePreview,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -411,12 +409,12 @@ namespace Telegram
                     // Editing needs a real message id, so a non-numeric id throws here. The error
                     // then goes through CheckForRetry like any other failure.
                     var mid = int.Parse(messageid);
-                    var message = Client.EditMessageCaptionAsync
+                    var message = Client.EditMessageCaption
                     (
                         chatId: chatId,
                         messageId: mid,
                         caption: text,
-                        parseMode: null,
+                        parseMode: default,
                         captionEntities: null,
                         replyMarkup: null,
                         cancellationToken: default
@@ -447,14 +445,14 @@ namespace Telegram
                     Telegram.Bot.Types.Enums.ParseMode? parsemode = null;
                     if (IsFormattingHtml)
                         parsemode = Telegram.Bot.Types.Enums.ParseMode.Html;
-                    var message = Client.EditMessageTextAsync
+                    var message = Client.EditMessageText
                     (
                         chatId: chatId,
                         messageId: mid,
                         text: text,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         entities: null,
-                        disableWebPagePreview: DisableWebPagePreview,
+                        linkPreviewOptions: DisableWebPagePreview,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -511,14 +509,14 @@ namespace Telegram
                     if (IsFormattingHtml)
                         parsemode = Telegram.Bot.Types.Enums.ParseMode.Html;
                     var keyboard = new InlineKeyboardMarkup(klist);
-                    var message = Client.EditMessageTextAsync
+                    var message = Client.EditMessageText
                     (
                         chatId: chatId,
                         messageId: mid,
                         text: text,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         entities: null,
-                        disableWebPagePreview: DisableWebPagePreview,
+                        linkPreviewOptions: DisableWebPagePreview,
                         replyMarkup: keyboard,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -578,18 +576,16 @@ namespace Telegram
                         parsemode = Telegram.Bot.Types.Enums.ParseMode.Html;
                     int.TryParse(threadid, out var tid);
                     var keyboard = new InlineKeyboardMarkup(klist);
-                    var message = Client.SendTextMessageAsync
+                    var message = Client.SendMessage
                     (
                         chatId: chatId,
                         text: text,
                         messageThreadId: tid,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         entities: null,
-                        disableWebPagePreview: DisableWebPagePreview,
+                        linkPreviewOptions: DisableWebPagePreview,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: keyboard,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -627,18 +623,16 @@ namespace Telegram
                     if (string.IsNullOrEmpty(lastName))
                         lastName = null;
                     int.TryParse(threadid, out var tid);
-                    var message = Client.SendContactAsync
+                    var message = Client.SendContact
                     (
                         chatId: chatId,
                         phoneNumber: phoneNumber,
                         firstName: firstName,
                         messageThreadId: tid,
                         lastName: lastName,
-                        vCard: null,
+                        vcard: null,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -686,20 +680,17 @@ namespace Telegram
                     int.TryParse(threadid, out var tid);
                     // Only the file name, without its folder, is sent as the upload name.
                     var tofile = InputFile.FromStream(fileStream, Path.GetFileName(filename));
-                    var message = Client.SendDocumentAsync
+                    var message = Client.SendDocument
                     (
                         chatId,
                         tofile,
                         messageThreadId: tid,
-                        thumb: null,
+                        thumbnail: null,
                         caption: caption,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         captionEntities: null,
-                        disableContentTypeDetection: null,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -743,19 +734,16 @@ namespace Telegram
                         parsemode = Telegram.Bot.Types.Enums.ParseMode.Html;
                     int.TryParse(threadid, out var tid);
                     var tofile = InputFile.FromStream(fileStream, Path.GetFileName(filename));
-                    var message = Client.SendPhotoAsync
+                    var message = Client.SendPhoto
                     (
                         chatId,
                         tofile,
                         messageThreadId: tid,
                         caption: caption,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         captionEntities: null,
-                        hasSpoiler: null,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -799,19 +787,17 @@ namespace Telegram
                         parsemode = Telegram.Bot.Types.Enums.ParseMode.Html;
                     int.TryParse(threadid, out var tid);
                     var tofile = InputFile.FromStream(fileStream, Path.GetFileName(filename));
-                    var message = Client.SendVoiceAsync
+                    var message = Client.SendVoice
                     (
                         chatId,
                         tofile,
                         messageThreadId: tid,
                         caption: caption,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         captionEntities: null,
                         duration: null,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -855,7 +841,7 @@ namespace Telegram
                         parsemode = Telegram.Bot.Types.Enums.ParseMode.Html;
                     int.TryParse(threadid, out var tid);
                     var tofile = InputFile.FromStream(fileStream, Path.GetFileName(filename));
-                    var message = Client.SendVideoAsync
+                    var message = Client.SendVideo
                     (
                         chatId,
                         tofile,
@@ -863,16 +849,12 @@ namespace Telegram
                         duration: null,
                         width: null,
                         height: null,
-                        thumb: null,
+                        thumbnail: null,
                         caption: caption,
-                        parseMode: parsemode,
+                        parseMode: parsemode ?? default,
                         captionEntities: null,
-                        supportsStreaming: null,
-                        hasSpoiler: null,
                         disableNotification: DisableNotification,
-                        protectContent: null,
-                        replyToMessageId: mid,
-                        allowSendingWithoutReply: null,
+                        replyParameters: mid > 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -914,10 +896,10 @@ namespace Telegram
                     }
                     System.IO.File.Delete(filename);
                     var str = message.FileId;
-                    Telegram.Bot.Types.File file;
+                    Telegram.Bot.Types.TGFile file;
                     using (var destinationStream = System.IO.File.OpenWrite(filename))
                     {
-                        file = Client.GetInfoAndDownloadFileAsync(str, destinationStream).GetAwaiter().GetResult();
+                        file = Client.GetInfoAndDownloadFile(str, destinationStream).GetAwaiter().GetResult();
                     }
                     return TLResult.Success();
                 }

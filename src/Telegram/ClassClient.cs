@@ -7,6 +7,8 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
+using System.Collections.Generic;
+using System.Threading;
 
 using Telegram;
 using Telegram.Td;
@@ -515,6 +517,430 @@ namespace Telegram
 
             Value = value;
             _chat = obj;
+        }
+    }
+    /// <summary>
+    /// Works with Telegram as a user account through TDLib: signs in with FormUserAuthorized,
+    /// queues incoming messages, lists chats, sends text and files, and downloads files. Public
+    /// calls catch their own errors and return a TLResult instead of throwing.
+    /// </summary>
+    public class ClassClient
+    {
+        /// <summary>
+        /// The application credentials TDLib needs; the host sets them before connecting.
+        /// </summary>
+        public int ApiId { get; set; } = 0;
+        public string ApiHash { get; set; } = "";
+        public int Timeout { get; set; } = 15;
+
+        public bool IsConnected
+        {
+            get
+            {
+                return (AuthorizationState is AuthorizationStateReady);
+            }
+        }
+
+        private Client Client = null;
+        private string RootPath = null;
+        private string DatabasePath = null;
+        private User Me = null;
+        private AuthorizationState AuthorizationState = null;
+        private readonly ManualResetEvent AuthorizationDone = new ManualResetEvent(false);
+        private readonly ManualResetEvent ClosedEvent = new ManualResetEvent(false);
+        private SynchronizedCollection<Chat> Chats = new SynchronizedCollection<Chat>();
+        private SynchronizedCollection<ClientMessage> ReceivedMessages = new SynchronizedCollection<ClientMessage>();
+        private SynchronizedCollection<CacheItem> Cache = new SynchronizedCollection<CacheItem>();
+
+        public ClassClient()
+        {
+            // Set working path, the same as the bot's.
+            RootPath = Path.Combine
+            (
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "Sherpa RPA Data",
+                "Telegram"
+            );
+
+            Directory.CreateDirectory(RootPath);
+
+            Logger.LoggerHandlerManager.AddHandler
+            (
+                new SimpleLogger.Logging.Handlers.FileLoggerHandler
+                (
+                    new SimpleLogger.Logging.Formatters.SimpleLoggerFormatter(),
+                    "telegram_client.log",
+                    RootPath,
+                    3,
+                    10000000
+                )
+            );
+            Logger.Log("------------------");
+        }
+
+        /// <summary>
+        /// Signs in with the session kept in the working folder, asking for phone, code and
+        /// password through the dialog as TDLib needs them. A timeout of 1 or less keeps the
+        /// current value. A failed or cancelled sign-in closes the client and returns an error.
+        /// </summary>
+        public TLResult CreateConnection(string session, int timeout)
+        {
+            try
+            {
+                if (timeout > 1)
+                    Timeout = timeout;
+
+                DatabasePath = Path.Combine(RootPath, session);
+                AuthorizationState = null;
+                AuthorizationDone.Reset();
+
+                Client = Client.Create(new UpdateHandler(this));
+                // The sign-in dialogs open on this thread, so it must be STA.
+                var thread = new Thread(() => Client.Run()) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+
+                AuthorizationDone.WaitOne();
+                if (!IsConnected)
+                {
+                    CloseConnection();
+                    return TLResult.Error("Authorization failed or cancelled");
+                }
+
+                Me = SendWaiter(new GetMe()) as User;
+                SendWaiter(new LoadChats(new ChatListMain(), 100));
+                return TLResult.Success();
+            }
+            catch (Exception ex)
+            {
+                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+            }
+        }
+
+        /// <summary>
+        /// Sends Close and waits up to Timeout for the Closed state.
+        /// </summary>
+        public void CloseConnection()
+        {
+            try
+            {
+                if (Client == null)
+                    return;
+
+                ClosedEvent.Reset();
+                Client.Send(new Close(), null);
+                ClosedEvent.WaitOne(TimeSpan.FromSeconds(Timeout));
+                Client = null;
+            }
+            catch
+            {
+                // Ignore
+            }
+        }
+
+        /// <summary>
+        /// Runs on the client's thread. A null state, from a failed request, repeats the step of
+        /// the last known state. A dialog closed without OK ends the sign-in as cancelled.
+        /// </summary>
+        internal void OnAuthorizationStateUpdated(AuthorizationState state)
+        {
+            try
+            {
+                if (state == null)
+                    state = AuthorizationState;
+                else
+                    AuthorizationState = state;
+
+                if (state is AuthorizationStateWaitTdlibParameters)
+                {
+                    Client.Send(new SetTdlibParameters
+                    {
+                        DatabaseDirectory = DatabasePath,
+                        FilesDirectory = Path.Combine(DatabasePath, "files"),
+                        UseFileDatabase = true,
+                        UseChatInfoDatabase = true,
+                        UseMessageDatabase = true,
+                        UseSecretChats = false,
+                        ApiId = ApiId,
+                        ApiHash = ApiHash,
+                        SystemLanguageCode = "en",
+                        DeviceModel = "Desktop",
+                        SystemVersion = Environment.OSVersion.ToString(),
+                        ApplicationVersion = "1.0",
+                    }, new AuthorizationRequestHandler(this));
+                }
+                else if (state is AuthorizationStateWaitPhoneNumber)
+                {
+                    using var form = new FormUserAuthorized();
+                    if (form.ShowDialogPhone(Timeout) != System.Windows.Forms.DialogResult.OK)
+                        CancelAuthorization();
+                    else
+                        Client.Send(new SetAuthenticationPhoneNumber(form.user_phone), new AuthorizationRequestHandler(this));
+                }
+                else if (state is AuthorizationStateWaitCode)
+                {
+                    using var form = new FormUserAuthorized();
+                    if (form.ShowDialogCode(Timeout) != System.Windows.Forms.DialogResult.OK)
+                        CancelAuthorization();
+                    else
+                        Client.Send(new CheckAuthenticationCode(form.auth_code), new AuthorizationRequestHandler(this));
+                }
+                else if (state is AuthorizationStateWaitPassword)
+                {
+                    using var form = new FormUserAuthorized();
+                    if (form.ShowDialogPassword(Timeout) != System.Windows.Forms.DialogResult.OK)
+                        CancelAuthorization();
+                    else
+                        Client.Send(new CheckAuthenticationPassword(form.auth_password), new AuthorizationRequestHandler(this));
+                }
+                else if (state is AuthorizationStateReady)
+                {
+                    AuthorizationDone.Set();
+                }
+                else if (state is AuthorizationStateClosed)
+                {
+                    AuthorizationDone.Set();
+                    ClosedEvent.Set();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex);
+                CancelAuthorization();
+            }
+        }
+
+        private void CancelAuthorization()
+        {
+            Logger.Log("Authorization cancelled");
+            AuthorizationDone.Set();
+        }
+
+        /// <summary>
+        /// Sends a request and waits up to Timeout for its answer; null when none came. Never call
+        /// it on the client's own thread, which is the one that delivers the answer.
+        /// </summary>
+        internal BaseObject SendWaiter(Function function)
+        {
+            var handler = new WaiterHandler();
+            Client.Send(function, handler);
+            if (handler.Event.WaitOne(TimeSpan.FromSeconds(Timeout)))
+                return handler.Result;
+            return null;
+        }
+
+        internal void OnUpdateNewChat(Chat chat)
+        {
+            lock (Chats.SyncRoot)
+            {
+                for (int i = 0; i < Chats.Count; i++)
+                {
+                    if (Chats[i].Id == chat.Id)
+                    {
+                        Chats[i] = chat;
+                        return;
+                    }
+                }
+                Chats.Add(chat);
+            }
+        }
+
+        /// <summary>
+        /// The known chats; a private chat gets its user.
+        /// </summary>
+        public List<ClientChat> GetChats()
+        {
+            var list = new List<ClientChat>();
+            try
+            {
+                foreach (var chat in Chats.ToArray())
+                {
+                    var item = new ClientChat(chat);
+                    if (chat.Type is ChatTypePrivate type)
+                        item.SetUser(SendWaiter(new GetUser(type.UserId)) as User);
+                    list.Add(item);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex);
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Queues incoming messages with their sender, chat and, in a private chat, this account as
+        /// the recipient. Outgoing messages are not queued.
+        /// </summary>
+        internal void OnUpdateNewMessage(Message message)
+        {
+            try
+            {
+                if (message.IsOutgoing)
+                    return;
+
+                User from = null;
+                if (message.SenderId is MessageSenderUser sender)
+                    from = SendWaiter(new GetUser(sender.UserId)) as User;
+                Chat chat = SendWaiter(new GetChat(message.ChatId)) as Chat;
+                User to = (chat?.Type is ChatTypePrivate) ? Me : null;
+                ReceivedMessages.Add(new ClientMessage(message, from, to, chat));
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex);
+            }
+        }
+
+        /// <summary>
+        /// Removes and returns the oldest queued message, or null when the queue is empty.
+        /// </summary>
+        public ClientMessage GetReceivedMessage()
+        {
+            try
+            {
+                if (ReceivedMessages.Count == 0)
+                    return null;
+                var message = ReceivedMessages[0];
+                ReceivedMessages.RemoveAt(0);
+                return message;
+            }
+            catch
+            {
+                // Ignore
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Resolves a destination once and keeps it by its text: a chat id, a chat title, a user
+        /// id, a user's "FirstName LastName", a username with or without '@', or a phone number.
+        /// Null when nothing matches.
+        /// </summary>
+        private CacheItem GetCacheItem(string destination)
+        {
+            destination = (destination ?? "").Trim();
+            foreach (var cached in Cache.ToArray())
+            {
+                if (cached.Value == destination)
+                    return cached;
+            }
+
+            CacheItem item = FindCacheItem(destination);
+            if (item != null)
+                Cache.Add(item);
+            return item;
+        }
+
+        private CacheItem FindCacheItem(string value)
+        {
+            if (value.Length == 0)
+                return null;
+
+            if (long.TryParse(value, out long id))
+            {
+                if (SendWaiter(new GetChat(id)) is Chat chat)
+                    return new CacheItem(this, value, chat);
+                if (SendWaiter(new GetUser(id)) is User user)
+                    return new CacheItem(this, value, user);
+            }
+
+            foreach (var chat in Chats.ToArray())
+            {
+                if (string.Equals(chat.GetTitle(), value, StringComparison.OrdinalIgnoreCase))
+                    return new CacheItem(this, value, chat);
+                if (chat.Type is ChatTypePrivate type && SendWaiter(new GetUser(type.UserId)) is User user
+                    && string.Equals(user.GetTitle(), value, StringComparison.OrdinalIgnoreCase))
+                    return new CacheItem(this, value, user);
+            }
+
+            if (SendWaiter(new SearchPublicChat(value.TrimStart('@'))) is Chat named)
+                return new CacheItem(this, value, named);
+
+            string phone = ClassSystem.formatPhoneNumber(value);
+            if (phone.Length > 0 && SendWaiter(new SearchUserByPhoneNumber(phone)) is User owner)
+                return new CacheItem(this, value, owner);
+
+            return null;
+        }
+
+        public TLResult SendText(string destination, string text)
+        {
+            try
+            {
+                var item = GetCacheItem(destination);
+                var chat = item?.Chat;
+                if (chat == null)
+                    return TLResult.Error($"Destination not found: {destination}");
+
+                var ret = SendWaiter(new SendMessage
+                {
+                    ChatId = chat.Id,
+                    InputMessageContent = new InputMessageText { Text = new FormattedText(text) },
+                });
+                if (ret is Message message)
+                    return TLResult.Success(new ClientMessage(message, Me, item.User, chat));
+                return TLResult.Error(ret?.ToString() ?? "No answer");
+            }
+            catch (Exception ex)
+            {
+                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+            }
+        }
+
+        /// <summary>
+        /// Queues the upload of a local file as a document. A failure later on is only logged.
+        /// </summary>
+        public TLResult SendFile(string destination, string filename)
+        {
+            try
+            {
+                var chat = GetCacheItem(destination)?.Chat;
+                if (chat == null)
+                    return TLResult.Error($"Destination not found: {destination}");
+
+                Client.Send(new SendMessage
+                {
+                    ChatId = chat.Id,
+                    InputMessageContent = new InputMessageDocument { Document = new InputFileLocal(filename) },
+                }, new SendMessageRequestHandler(this));
+                return TLResult.Success();
+            }
+            catch (Exception ex)
+            {
+                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+            }
+        }
+
+        /// <summary>
+        /// Downloads the file of a received message and copies it to the given path, replacing
+        /// any file there.
+        /// </summary>
+        public TLResult DownloadFile(ClientMessage message, string filename)
+        {
+            try
+            {
+                Td.Api.File file = message.GetDocument()?.DocumentValue
+                    ?? message.GetPhoto()?.Sizes?.OrderBy(s => s.Width * s.Height).LastOrDefault()?.Photo
+                    ?? message.GetVideo()?.VideoValue
+                    ?? message.GetAudio()?.AudioValue
+                    ?? message.GetVoice()?.Voice
+                    ?? message.GetAnimation()?.AnimationValue;
+                if (file == null)
+                    return TLResult.Error("The message has no file");
+
+                var ret = SendWaiter(new Td.Api.DownloadFile(file.Id, 1, 0, 0, true));
+                if (!(ret is Td.Api.File downloaded) || downloaded.Local?.IsDownloadingCompleted != true)
+                    return TLResult.Error(ret?.ToString() ?? "No answer");
+
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)));
+                System.IO.File.Copy(downloaded.Local.Path, filename, true);
+                return TLResult.Success();
+            }
+            catch (Exception ex)
+            {
+                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+            }
         }
     }
 }

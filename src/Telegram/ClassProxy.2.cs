@@ -11,7 +11,7 @@ namespace Telegram
     /// Proxy settings loaded from a shared ini file when constructed. Every read failure is
     /// swallowed, so the defaults (no proxy flags, empty address, port 0) stand.
     /// </summary>
-    public class ClassProxy
+    public partial class ClassProxy
     {
         private static string ToBase64(string value)
         {
@@ -448,7 +448,7 @@ namespace Telegram
             return w;
         }
 
-        public class ProxyItem
+        public partial class ProxyItem
         {
             public bool IsHTTP
             {

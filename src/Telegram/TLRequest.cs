@@ -1,7 +1,6 @@
 using System;
 using Telegram.Td;
 using Telegram.Td.Api;
-using Telegram.Bot.Types.InnerTypes;
 using Telegram.Bot.Types.ReplyMarkups;
 
 using Telegram.Bot;
@@ -12,12 +11,10 @@ using Telegram.Bot.Types.Enums;
 using SimpleLogger.Logging.Formatters;
 using SimpleLogger.Logging;
 using Telegram.Bot.Types.InlineQueryResults;
-using Telegram.Bot.Types.InputFiles;
 using static System.Collections.Specialized.BitVector32;
 using System.CodeDom.Compiler;
 using Telegram.Bot.Exceptions;
 using System.Threading;
-using Telegram.Body;
 using timer = System.Windows.Forms.Timer;
 
 

@@ -1,5 +1,12 @@
 namespace Newtonsoft.Json.Converters
 {
+    /// <summary>
+    /// The package keeps its own IXmlNode internal; this one is the base the interfaces below extend.
+    /// </summary>
+    internal interface IXmlNode
+    {
+    }
+
     internal interface IXmlDeclaration : IXmlNode
     {
         /// <summary>

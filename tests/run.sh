@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Installs what is missing (Mono, Xvfb), builds the solution and runs every test under Mono and Xvfb.
+# Arguments are passed on to the xunit console, e.g. -method or -class to run a part.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v cert-sync >/dev/null; then
+  sudo=""; [ "$(id -u)" -eq 0 ] || sudo="sudo"
+  $sudo apt-get update
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y mono-devel xvfb libgdiplus ca-certificates-mono openssl
+fi
+dotnet build Telegram.slnx -c Release -nologo -v q
+# A temporary settings folder keeps the user's own proxy.ini, logs and keys untouched.
+export XDG_CONFIG_HOME="$(mktemp -d)"
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+xvfb-run -a mono "$runner" tests/bin/Release/net48/Tests.dll -noshadow "$@"
