@@ -23,8 +23,14 @@ static class Dialogs
         throw new TimeoutException("No dialog " + typeof(T).Name);
     }
 
+    private static readonly System.Collections.Generic.HashSet<Form> Answered = new System.Collections.Generic.HashSet<Form>();
+
+    /// <summary>The next sign-in dialog not answered yet.</summary>
+    public static Form Next() => Wait<Telegram.FormUserAuthorized>(f => !Answered.Contains(f));
+
     public static void Answer(Form form, string text)
     {
+        Answered.Add(form);
         form.BeginInvoke(new Action(() =>
         {
             form.Controls.OfType<TextBox>().First(t => t.Enabled).Text = text;
@@ -34,6 +40,7 @@ static class Dialogs
 
     public static void Cancel(Form form)
     {
+        Answered.Add(form);
         form.BeginInvoke(new Action(() => ((Button)form.CancelButton).PerformClick()));
     }
 }
