@@ -96,8 +96,19 @@ namespace Telegram
         /// </summary>
         public ClassBot()
         {
+            RootPath = CreateWorkingPath("telegram_bot.log");
+            cProxy = new ClassProxy();
+            Logger.Log("------------------");
+        }
+
+        /// <summary>
+        /// Makes sure the working folder exists and adds a log file there to the shared logger.
+        /// ClassClient works in the same folder.
+        /// </summary>
+        internal static string CreateWorkingPath(string logFileName)
+        {
             // Set working path.
-            RootPath = Path.Combine
+            var RootPath = Path.Combine
             (
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "Sherpa RPA Data",
@@ -113,14 +124,13 @@ namespace Telegram
                 new SimpleLogger.Logging.Handlers.FileLoggerHandler
                 (
                     new SimpleLogger.Logging.Formatters.SimpleLoggerFormatter(),
-                    "telegram_bot.log",
+                    logFileName,
                     RootPath,
                     3,
                     10000000
                 )
             );
-            cProxy = new ClassProxy();
-            Logger.Log("------------------");
+            return RootPath;
         }
 
         public bool IsConnected
@@ -339,7 +349,7 @@ namespace Telegram
                     return new ChatId(chat.Id);
                 }
             }
-            return new ChatId(chatid2username);
+            return new ChatId("@" + chatid2username);
         }
 
         public TLResult SendText(string chatid2username, string messageid, string text)

@@ -554,27 +554,7 @@ namespace Telegram
 
         public ClassClient()
         {
-            // Set working path, the same as the bot's.
-            RootPath = Path.Combine
-            (
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "Sherpa RPA Data",
-                "Telegram"
-            );
-
-            Directory.CreateDirectory(RootPath);
-
-            Logger.LoggerHandlerManager.AddHandler
-            (
-                new SimpleLogger.Logging.Handlers.FileLoggerHandler
-                (
-                    new SimpleLogger.Logging.Formatters.SimpleLoggerFormatter(),
-                    "telegram_client.log",
-                    RootPath,
-                    3,
-                    10000000
-                )
-            );
+            RootPath = ClassBot.CreateWorkingPath("telegram_client.log");
             Logger.Log("------------------");
         }
 
