@@ -3,11 +3,7 @@
 # Arguments are passed on to the xunit console, e.g. -method or -class to run a part.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v cert-sync >/dev/null; then
-  sudo=""; [ "$(id -u)" -eq 0 ] || sudo="sudo"
-  $sudo apt-get update
-  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y mono-devel xvfb libgdiplus ca-certificates-mono openssl
-fi
+bash install.sh
 dotnet build Telegram.slnx -c Release -nologo -v q
 # A temporary settings folder keeps the user's own proxy.ini, logs and keys untouched.
 export XDG_CONFIG_HOME="$(mktemp -d)"

@@ -107,7 +107,8 @@ namespace BotApiServer
                 foreach (var property in JObject.Parse(Encoding.UTF8.GetString(request.Body)).Properties())
                     request.Fields[property.Name] = property.Value;
             }
-            else if (type.StartsWith("application/x-www-form-urlencoded"))
+            // The users' side takes its fields from the query string alone: its body is a file.
+            else if (type.StartsWith("application/x-www-form-urlencoded") && !request.Path.StartsWith("/user/"))
             {
                 AddForm(request, Encoding.UTF8.GetString(request.Body));
             }

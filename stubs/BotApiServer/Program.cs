@@ -19,6 +19,7 @@ namespace BotApiServer
             var server = new Server(int.Parse(args[0]), args[1], args.Skip(2));
             server.Start();
             Console.WriteLine($"Bot API stand-in on 127.0.0.1:{server.Port}, bots: {string.Join(", ", server.BotUsernames)}");
+            Console.Out.Flush();
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
