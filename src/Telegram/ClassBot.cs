@@ -295,6 +295,14 @@ namespace Telegram
         /// </summary>
         public BotMessage GetReceivedMessage()
         {
+            return TakeOldest(ReceivedMessages);
+        }
+
+        /// <summary>
+        /// The queue step of GetReceivedMessage, shared with ClassClient.
+        /// </summary>
+        internal static T TakeOldest<T>(SynchronizedCollection<T> ReceivedMessages) where T : class
+        {
             try
             {
                 if (ReceivedMessages.Count == 0)

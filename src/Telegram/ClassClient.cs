@@ -651,27 +651,15 @@ namespace Telegram
                 }
                 else if (state is AuthorizationStateWaitPhoneNumber)
                 {
-                    using var form = new FormUserAuthorized();
-                    if (form.ShowDialogPhone(Timeout) != System.Windows.Forms.DialogResult.OK)
-                        CancelAuthorization();
-                    else
-                        Client.Send(new SetAuthenticationPhoneNumber(form.user_phone), new AuthorizationRequestHandler(this));
+                    AskAndSend(form => form.ShowDialogPhone(Timeout), form => new SetAuthenticationPhoneNumber(form.user_phone));
                 }
                 else if (state is AuthorizationStateWaitCode)
                 {
-                    using var form = new FormUserAuthorized();
-                    if (form.ShowDialogCode(Timeout) != System.Windows.Forms.DialogResult.OK)
-                        CancelAuthorization();
-                    else
-                        Client.Send(new CheckAuthenticationCode(form.auth_code), new AuthorizationRequestHandler(this));
+                    AskAndSend(form => form.ShowDialogCode(Timeout), form => new CheckAuthenticationCode(form.auth_code));
                 }
                 else if (state is AuthorizationStateWaitPassword)
                 {
-                    using var form = new FormUserAuthorized();
-                    if (form.ShowDialogPassword(Timeout) != System.Windows.Forms.DialogResult.OK)
-                        CancelAuthorization();
-                    else
-                        Client.Send(new CheckAuthenticationPassword(form.auth_password), new AuthorizationRequestHandler(this));
+                    AskAndSend(form => form.ShowDialogPassword(Timeout), form => new CheckAuthenticationPassword(form.auth_password));
                 }
                 else if (state is AuthorizationStateReady)
                 {
@@ -688,6 +676,19 @@ namespace Telegram
                 Logger.Log(ex);
                 CancelAuthorization();
             }
+        }
+
+        /// <summary>
+        /// Shows one sign-in step in a new dialog and sends what was typed; any other answer than OK
+        /// cancels the sign-in.
+        /// </summary>
+        private void AskAndSend(Func<FormUserAuthorized, System.Windows.Forms.DialogResult> show, Func<FormUserAuthorized, Function> request)
+        {
+            using var form = new FormUserAuthorized();
+            if (show(form) != System.Windows.Forms.DialogResult.OK)
+                CancelAuthorization();
+            else
+                Client.Send(request(form), new AuthorizationRequestHandler(this));
         }
 
         private void CancelAuthorization()
@@ -777,19 +778,7 @@ namespace Telegram
         /// </summary>
         public ClientMessage GetReceivedMessage()
         {
-            try
-            {
-                if (ReceivedMessages.Count == 0)
-                    return null;
-                var message = ReceivedMessages[0];
-                ReceivedMessages.RemoveAt(0);
-                return message;
-            }
-            catch
-            {
-                // Ignore
-                return null;
-            }
+            return ClassBot.TakeOldest(ReceivedMessages);
         }
 
         /// <summary>
