@@ -398,7 +398,7 @@ namespace Telegram
                         entities: null,
                         linkPreviewOptions: DisableWebPagePreview,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -603,7 +603,7 @@ namespace Telegram
                         entities: null,
                         linkPreviewOptions: DisableWebPagePreview,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: keyboard,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -650,7 +650,7 @@ namespace Telegram
                         lastName: lastName,
                         vcard: null,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -708,7 +708,7 @@ namespace Telegram
                         parseMode: parsemode ?? default,
                         captionEntities: null,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -761,7 +761,7 @@ namespace Telegram
                         parseMode: parsemode ?? default,
                         captionEntities: null,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -815,7 +815,7 @@ namespace Telegram
                         captionEntities: null,
                         duration: null,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
@@ -872,7 +872,7 @@ namespace Telegram
                         parseMode: parsemode ?? default,
                         captionEntities: null,
                         disableNotification: DisableNotification,
-                        replyParameters: mid > 0 ? mid : null,
+                        replyParameters: mid != 0 ? mid : null,
                         replyMarkup: null,
                         cancellationToken: default
                     ).GetAwaiter().GetResult();
