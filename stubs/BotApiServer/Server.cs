@@ -147,7 +147,7 @@ namespace BotApiServer
                 }
                 else if (parts[0] == "file" && parts.Length == 3)
                 {
-                    Bot bot = FindBot(parts[1].Substring(3));
+                    FindBot(parts[1].Substring(3));
                     StoredFile file;
                     lock (this) file = files.Values.FirstOrDefault(f => f.Path == parts[2]) ?? throw new ApiError(404, "Not Found");
                     Http.Write(stream, 200, "application/octet-stream", file.Data);
@@ -259,7 +259,9 @@ namespace BotApiServer
                     case "getfile":
                         files.TryGetValue(request.Text("file_id") ?? "", out StoredFile file);
                         if (file == null) throw BadRequest("invalid file_id");
-                        return new JObject { ["file_id"] = file.Id, ["file_unique_id"] = "u" + file.Id, ["file_size"] = file.Data.Length, ["file_path"] = file.Path };
+                        JObject info = FileObject(file);
+                        info["file_path"] = file.Path;
+                        return info;
                     default:
                         throw new ApiError(404, "Not Found");
                 }
@@ -314,6 +316,9 @@ namespace BotApiServer
             return file;
         }
 
+        /// <summary>The fields every file object has.</summary>
+        private static JObject FileObject(StoredFile file) => new JObject { ["file_id"] = file.Id, ["file_unique_id"] = "u" + file.Id, ["file_size"] = file.Data.Length };
+
         private JObject SendFile(Bot bot, string kind, Request request)
         {
             Upload upload = request.File(kind) ?? throw BadRequest($"there is no {kind} in the request");
@@ -334,12 +339,15 @@ namespace BotApiServer
                     throw BadRequest("IMAGE_PROCESS_FAILED");
                 }
                 StoredFile photo = Store(kind, upload);
-                content = new JArray(new JObject { ["file_id"] = photo.Id, ["file_unique_id"] = "u" + photo.Id, ["width"] = width, ["height"] = height, ["file_size"] = upload.Data.Length });
+                JObject size = FileObject(photo);
+                size["width"] = width;
+                size["height"] = height;
+                content = new JArray(size);
             }
             else
             {
                 StoredFile file = Store(kind, upload);
-                var media = new JObject { ["file_id"] = file.Id, ["file_unique_id"] = "u" + file.Id, ["file_size"] = upload.Data.Length };
+                JObject media = FileObject(file);
                 if (kind == "document") media["file_name"] = upload.FileName;
                 if (kind != "document") media["duration"] = 0;
                 if (kind == "video") { media["width"] = 0; media["height"] = 0; }
@@ -393,7 +401,9 @@ namespace BotApiServer
                         if (request.Text("file_name") != null)
                         {
                             StoredFile file = Store("document", new Upload { FileName = request.Text("file_name"), Data = request.Body });
-                            message["document"] = new JObject { ["file_id"] = file.Id, ["file_unique_id"] = "u" + file.Id, ["file_name"] = request.Text("file_name"), ["file_size"] = file.Data.Length };
+                            JObject document = FileObject(file);
+                            document["file_name"] = request.Text("file_name");
+                            message["document"] = document;
                             if (request.Text("text") != null) message["caption"] = request.Text("text");
                         }
                         else
