@@ -13,6 +13,7 @@ public class FormTests
             using var form = new FormUserAuthorized();
             done(form.ShowDialogPhone(timeout), form.user_phone);
         });
+        thread.IsBackground = true;
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return thread;
@@ -29,6 +30,7 @@ public class FormTests
         Assert.Equal(new[] { "Cancel", "Confirm", "Send code", "Sign in" }, form.Controls.OfType<Button>().Select(b => b.Text).OrderBy(t => t));
         Assert.Equal(3, form.Controls.OfType<TextBox>().Select(t => t.Location.Y).Distinct().Count());
         Assert.Single(form.Controls.OfType<TextBox>(), t => t.Enabled);
+        Assert.Equal(3, form.Controls.OfType<Label>().Count(l => l.Text != "" && l.Height >= l.PreferredHeight));
 
         Dialogs.Answer(form, "  ");
         var error = Dialogs.Wait<Form>(f => !(f is FormUserAuthorized));
