@@ -110,6 +110,7 @@ public class BotTests : IClassFixture<BotApi>, IDisposable
     public void ReceiveTextAndDocumentAndKeepTheChats()
     {
         var bot = Connect();
+        api.User("send", 500, "first_name=Nameless&text=no username");
         api.User("send", 501, "username=Alice&first_name=Alice&text=hello");
         var text = Receive(bot, m => m.Text == "hello");
         Assert.Equal("Alice", text.From);

@@ -9,14 +9,12 @@ namespace Telegram
 
         internal static BotChat Create(BotMessage message)
         {
+            var ch = new BotChat();
             try {
-                var ch = new BotChat();
                 ch.Id = message.ChatId;
-                ch.Username = message.From;
-                return ch;
-            } catch {
-                return null;
-            }            
+                ch.Username = message.From ?? "";
+            } catch { }
+            return ch;
         }
 
         /// <summary>
