@@ -42,15 +42,17 @@ namespace Telegram
         private TelegramBotClient Client { get; set; } = null;
         /// <summary>
         /// Incoming updates are appended by the polling thread and taken by GetReceivedMessage on
-        /// the caller's thread, so both lists use a synchronized collection.
+        /// the caller's thread, so both lists use a synchronized collection. It locks each single
+        /// call only, so a walk through ListChats holds its SyncRoot.
         /// </summary>
         private SynchronizedCollection<BotMessage> ReceivedMessages { get; set; } = new SynchronizedCollection<BotMessage>();
         private SynchronizedCollection<BotChat> ListChats { get; set; } = new SynchronizedCollection<BotChat>();
 
         private int _Timeout = 15;
         /// <summary>
-        /// A change applies at once to a live client; before connecting it only sets the value
-        /// CreateConnection will use.
+        /// Before connecting it sets the value CreateConnection will use. Once the client has sent a
+        /// request, its HTTP client refuses a change; that error is ignored, and the live connection
+        /// keeps its timeout.
         /// </summary>
         public int Timeout
         {
@@ -154,6 +156,8 @@ namespace Telegram
         {
             try
             {
+                // A connection made before without CloseConnection stops polling first.
+                CTS?.Cancel();
                 if (timeout > 1)
                     _Timeout = timeout;
 
@@ -327,6 +331,7 @@ namespace Telegram
             Hashtable lc = new Hashtable();
             try
             {
+                lock (ListChats.SyncRoot)
                 foreach (var chat in ListChats)
                 {
                     lc[chat.Username.ToLower()] = chat.Id;
@@ -350,6 +355,7 @@ namespace Telegram
                 return new ChatId(chatid);
 
             chatid2username = chatid2username.TrimStart('@').ToLower();
+            lock (ListChats.SyncRoot)
             foreach (var chat in ListChats)
             {
                 if (chat.Username.ToLower() == chatid2username)
@@ -963,6 +969,7 @@ namespace Telegram
         /// </summary>
         private void AddBotChat(BotChat thischat)
         {
+            lock (ListChats.SyncRoot)
             foreach (var chat in ListChats)
             {
                 if (chat.Id == thischat.Id)
@@ -1048,6 +1055,7 @@ namespace Telegram
             {
                 var datafile = GetDataFileName("listchats.dat");
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                lock (ListChats.SyncRoot)
                 foreach (var chat in ListChats)
                 {
                     sb.AppendLine(chat.Export());
