@@ -25,7 +25,7 @@ namespace Telegram
                 UpdateType.MyChatMember => update.MyChatMember.NewChatMember.User,
                 UpdateType.ChatMember => update.ChatMember.NewChatMember.User,
                 UpdateType.EditedMessage => update.EditedMessage.From,
-                _ => throw new ArgumentException("Unsupported update type {0}.", update.Type.ToString())
+                _ => throw new ArgumentException($"Unsupported update type {update.Type}.")
             };
         }
     }
