@@ -2,15 +2,9 @@ using System;
 using System.Text;
 using System.Linq;
 using System.IO;
-using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Http;
 using System.Collections.Generic;
 using System.Threading;
 
-using Telegram;
 using Telegram.Td;
 using Telegram.Td.Api;
 using SimpleLogger;

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using Telegram.Td;
 using Telegram.Td.Api;
-using timer = System.Windows.Forms.Timer;
 
 namespace Telegram
 {

@@ -1,22 +1,4 @@
 using System;
-using Telegram.Td;
-using Telegram.Td.Api;
-using Telegram.Bot.Types.ReplyMarkups;
-
-using Telegram.Bot;
-using Telegram.Bot.Types;
-using Telegram.Bot.Requests;
-using Telegram.Bot.Requests.Abstractions;
-using Telegram.Bot.Types.Enums;
-using SimpleLogger.Logging.Formatters;
-using SimpleLogger.Logging;
-using Telegram.Bot.Types.InlineQueryResults;
-using static System.Collections.Specialized.BitVector32;
-using System.CodeDom.Compiler;
-using Telegram.Bot.Exceptions;
-using System.Threading;
-using timer = System.Windows.Forms.Timer;
-
 
 namespace Telegram
 {

@@ -1,12 +1,5 @@
 using System.Threading;
-using System.Windows.Forms;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Runtime.Serialization.Json;
-using System.ServiceModel.Channels;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Http;
 
-using Telegram;
 using Telegram.Td;
 using Telegram.Td.Api;
 using SimpleLogger;
