@@ -919,11 +919,9 @@ namespace Telegram
                         // Ignore
                     }
                     System.IO.File.Delete(filename);
-                    var str = message.FileId;
-                    Telegram.Bot.Types.TGFile file;
                     using (var destinationStream = System.IO.File.OpenWrite(filename))
                     {
-                        file = Client.GetInfoAndDownloadFile(str, destinationStream).GetAwaiter().GetResult();
+                        Client.GetInfoAndDownloadFile(message.FileId, destinationStream).GetAwaiter().GetResult();
                     }
                     return TLResult.Success();
                 }

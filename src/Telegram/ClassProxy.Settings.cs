@@ -316,19 +316,18 @@ namespace Telegram
             try
             {
                 // shared data folder
-                string pf = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                string f1 = Path.Combine(pf, "Contoso Automation Data");
-                string f2 = Path.Combine(f1, "Setting");
-                string proxyPath = Path.Combine(f2, "proxy.ini");
+                string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string dataPath = Path.Combine(appDataPath, "Contoso Automation Data");
+                string settingPath = Path.Combine(dataPath, "Setting");
+                string proxyPath = Path.Combine(settingPath, "proxy.ini");
                 IniFile ini = new IniFile(proxyPath, ";");
 
                 // This loop runs at most once; break is used to jump to the [Main] fallback.
                 while (true)
                 {
-                    if (ini.TryGetValue("Telegram", "Default", out string v))
+                    if (ini.TryGetValue("Telegram", "Default", out _))
                     {
-                        bool b = ini.GetBoolean("Telegram", "Default");
-                        if (ClassSystem.ToBoolean(b)) break;
+                        if (ini.GetBoolean("Telegram", "Default")) break;
 
                         NoProxy = ini.GetBoolean("Telegram", "NoProxy", false);
                         SystemProxy = ini.GetBoolean("Telegram", "SystemProxy", false);
@@ -386,7 +385,7 @@ namespace Telegram
                 {
                     Uri proxyUri = WebRequest.DefaultWebProxy.GetProxy(uri);
 
-                    if (address.ToString().TrimEnd(new char[] { '/' }) != proxyUri.ToString().TrimEnd(new char[] { '/' }))
+                    if (address.TrimEnd(new char[] { '/' }) != proxyUri.ToString().TrimEnd(new char[] { '/' }))
                     {
                         w = new ProxyItem()
                         {

@@ -39,18 +39,6 @@ namespace Telegram
             MessageBox.Show(text, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
-        public static bool ToBoolean(object value)
-        {
-            try
-            {
-                return Convert.ToBoolean(value);
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
         /// <summary>
         /// Reads a value stored as Base64 of the current user's DPAPI output. Gives "" when it
         /// cannot be decrypted.

@@ -89,12 +89,7 @@ namespace Telegram
             {
                 return 0;
             }
-
-            if (raw is Chat chat)
-            {
-                return chat.Id;
-            }
-            return 0;
+            return raw.Id;
         }
 
         public static long GetId(this User user)

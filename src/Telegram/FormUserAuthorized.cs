@@ -76,7 +76,7 @@ namespace Telegram
             but_2factorauth.Enabled = false;
 
             this.ActiveControl = text_code;
-            return ShowDialog(); ;
+            return ShowDialog();
         }
 
 
