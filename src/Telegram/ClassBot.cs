@@ -223,7 +223,7 @@ namespace Telegram
             catch (Exception ex)
             {
                 Client = null;
-                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                return TLResult.InternalError(ex.GetMessage());
             }
         }
 
@@ -415,7 +415,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }            
         }
@@ -450,7 +450,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -487,7 +487,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -551,7 +551,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -620,7 +620,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -667,7 +667,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -725,7 +725,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -778,7 +778,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -832,7 +832,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -889,7 +889,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -929,7 +929,7 @@ namespace Telegram
                 {
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }
@@ -956,7 +956,7 @@ namespace Telegram
                     Logger.Log(ex);
                     if (ClassSystem.CheckForRetry(ex, ref attempts))
                         continue;
-                    return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                    return TLResult.InternalError(ex.GetMessage());
                 }
             }
         }

@@ -587,7 +587,7 @@ namespace Telegram
             }
             catch (Exception ex)
             {
-                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                return TLResult.InternalError(ex.GetMessage());
             }
         }
 
@@ -847,7 +847,7 @@ namespace Telegram
             }
             catch (Exception ex)
             {
-                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                return TLResult.InternalError(ex.GetMessage());
             }
         }
 
@@ -871,7 +871,7 @@ namespace Telegram
             }
             catch (Exception ex)
             {
-                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                return TLResult.InternalError(ex.GetMessage());
             }
         }
 
@@ -902,7 +902,7 @@ namespace Telegram
             }
             catch (Exception ex)
             {
-                return TLResult.Error("ERRORCONST_INTERNALBLOCKERROR: " + ex.GetMessage());
+                return TLResult.InternalError(ex.GetMessage());
             }
         }
     }
